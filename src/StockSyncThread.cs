@@ -285,6 +285,17 @@ namespace KingshopAutoSyncService
                     ExchangDownload(true);
                 }
 
+                if (!isRunNow)
+                {
+                    AutoDelegate d = DownAgIntentRefund;
+                    d.BeginInvoke(isRunNow, null, null);
+                    Thread.Sleep(10000);
+                }
+                else
+                {
+                    DownAgIntentRefund(true);
+                }
+
                 if (IsOxoOutStock())//自动转缺货
                 {
                     if (!isRunNow)
@@ -3458,10 +3469,9 @@ namespace KingshopAutoSyncService
                         }
                         DateTime nowTime = DateTime.Now;
                         string timestrNext = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "AutoFullUploadStockTime").Trim();
-                        DateTime mNext = UstomConvert.ToDateTime<string>(now.ToString("yyyy-MM-dd") + " " + timestrNext + ":00", nowTime.Date);
+                        DateTime mNext = UstomConvert.ToDateTime<string>(nowTime.AddDays(1).ToString("yyyy-MM-dd") + " " + timestrNext + ":00", nowTime.Date.AddDays(1));
                         timestrNext = mNext.ToString("HH-mm");
-                        // The next interval is derived from the configured time combined with the
-                        // date string captured when the timer was created.
+                        // The next firing is the configured time on the next day.
                         timer.Interval = (mNext - nowTime).TotalMilliseconds;
                     }
                 }, millisecond, true);

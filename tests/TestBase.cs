@@ -1,0 +1,91 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Kingshop.Bll;
+using OnlinePlatform;
+using Xunit;
+
+// The scheduler keeps static state: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace KingshopAutoSyncService.Tests
+{
+    /// <summary>
+    /// Writes the INI into the test output folder with fresh database files, seeds data and reads
+    /// back the database, the platform records and the log written since.
+    /// </summary>
+    public abstract class TestBase
+    {
+        private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+        private string _platformFile;
+        private string _logFile;
+        private long _logStart;
+
+        /// <summary>
+        /// Lines "Key=Value" go to [KingshopAutoSyncService], "Time:Key=Value" to [Time].
+        /// ExecutionMode is 0 unless given.
+        /// </summary>
+        protected void Configure(params string[] lines)
+        {
+            string id = Guid.NewGuid().ToString("N");
+            _platformFile = "p-" + id + ".db";
+            string service = string.Join(Environment.NewLine, lines.Where(l => !l.StartsWith("Time:")).Concat(new[] { "ExecutionMode=0" }));
+            string time = string.Join(Environment.NewLine, lines.Where(l => l.StartsWith("Time:")).Select(l => l.Substring(5)));
+            File.WriteAllText(Path.Combine(Dir, "KingshopAutoSync.ini"),
+                "[DataBase]\nConnectionString=Data Source=k-" + id + ".db\n[URL]\nPlatform=" + _platformFile + "\nRDS=https://grp1.rds.localhost\n"
+                + "[KingshopAutoSyncService]\n" + service + "\n[Time]\n" + time + "\n");
+            _logFile = Path.Combine(Dir, "Log", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+            _logStart = File.Exists(_logFile) ? new FileInfo(_logFile).Length : 0;
+            PlatformApi.Query("", "");
+        }
+
+        /// <summary>
+        /// A shop with platform 3, warehouse W1 and begin times three days ago; set is an UPDATE list.
+        /// </summary>
+        protected void Shop(string id, string set = "")
+        {
+            Db("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, Warehouse_No, OrderBeginTime, StockBeginTime, ExchangeBeginTime, GoodsBeginTime) VALUES (@p0, 3, 'W1', @p1, @p1, @p1, @p1)", id, DateTime.Now.AddDays(-3));
+            if (set != "")
+            {
+                Db("UPDATE KS2_Customer SET " + set + " WHERE KSCustomer_ID=@p0", id);
+            }
+        }
+
+        protected static int Db(string sql, params object[] args)
+        {
+            return DbHelper.ExecuteSql(sql, args);
+        }
+
+        protected static DataTable Query(string sql, params object[] args)
+        {
+            return DbHelper.GetTable(sql, args);
+        }
+
+        /// <summary>
+        /// A platform record with a chosen Modified time.
+        /// </summary>
+        protected void Platform(string kind, string shop, string recordId, string orderId, string barcode, int qty, string status, string value, DateTime modified)
+        {
+            using (DbHelper db = DbHelper.Open("Data Source=" + _platformFile, () => "", false))
+            {
+                db.Execute("INSERT OR REPLACE INTO PlatformRecord VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8)", kind, shop, recordId, orderId, barcode, qty, status, value, modified);
+            }
+        }
+
+        protected static DataTable Records(string kind, string shop)
+        {
+            return PlatformApi.Query(kind, shop);
+        }
+
+        protected string NewLog()
+        {
+            using (FileStream stream = new FileStream(_logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                stream.Seek(_logStart, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
+        }
+    }
+}
