@@ -52,6 +52,32 @@ namespace KingshopAutoSyncService.Tests
             }
         }
 
+        /// <summary>
+        /// An order downloaded at downloadTime; each line is "Barcode:Qty", "Barcode:Qty:gift" or
+        /// "Barcode:Qty@Warehouse" (a sorted line). Returns its RetailOrderID.
+        /// </summary>
+        protected static long Order(string shop, string eOrderID, string status, DateTime downloadTime, params string[] lines)
+        {
+            Db("INSERT INTO KS2_RetailOrder (KSCustomer_ID, EOrderID, BuyerNick, Status, Warehouse_No, LogisticsNo, DownloadTime) VALUES (@p0,@p1,'buyer',@p2,'W1','L-'||@p1,@p3)", shop, eOrderID, status, downloadTime);
+            long id = (long)DbHelper.GetScalar("SELECT MAX(RetailOrderID) FROM KS2_RetailOrder");
+            foreach (string line in lines)
+            {
+                string[] parts = line.Split('@')[0].Split(':');
+                Db("INSERT INTO KS2_RetailOrderDetail VALUES (@p0,@p1,@p2,@p3,@p4)", id, parts[0], int.Parse(parts[1]), parts.Length > 2 ? 1 : 0, line.Contains("@") ? line.Split('@')[1] : null);
+            }
+            return id;
+        }
+
+        protected static string Status(long retailOrderID)
+        {
+            return (string)DbHelper.GetScalar("SELECT Status FROM KS2_RetailOrder WHERE RetailOrderID=@p0", retailOrderID);
+        }
+
+        protected static long StockOf(string warehouse, string barcode)
+        {
+            return (long)(DbHelper.GetScalar("SELECT Qty FROM KS2_Stock WHERE Warehouse_No=@p0 AND Barcode=@p1", warehouse, barcode) ?? 0L);
+        }
+
         protected static int Db(string sql, params object[] args)
         {
             return DbHelper.ExecuteSql(sql, args);
