@@ -146,7 +146,7 @@ namespace KingshopAutoSyncService.Tests
             Assert.Equal("SS10:K1:B1", string.Join(",", Query("SELECT * FROM KS2_OnlineGoods").Rows.Cast<DataRow>().Select(r => $"{r["KSCustomer_ID"]}:{r["SkuID"]}:{r["Barcode"]}")));
             Assert.NotEqual("", new KS2_Options().GetOptions("SS10", EOptionsKey.OptionsType80));
             Assert.Equal("SS10:3,SS11:1", string.Join(",", new[] { "SS10", "SS11" }.Select(s => s + ":" + Records("CustomerInfo", s).Rows[0]["Value"])));
-            Assert.DoesNotContain("执行Plugin", NewLog());
+            Assert.DoesNotContain("Exception", NewLog());
         }
     }
 }

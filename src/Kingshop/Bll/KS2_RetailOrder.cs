@@ -447,14 +447,40 @@ namespace Kingshop.Bll
 
         #region 还原
 
+        /// <summary>
+        /// 有退款意向单的已配货订单退回库存，转为 Restored。
+        /// </summary>
         public void AutoRestoreRetailOrderByIntentRefund()
         {
-            throw new NotImplementedException();
+            RestoreSortedOrders("r.IsIntent=1");
         }
 
+        /// <summary>
+        /// 指定店铺（逗号分隔，空为全部）有退款单的已配货订单退回库存，转为 Restored。
+        /// </summary>
         public void AutoRestoreRetailOrder(string ksCustomer_IDs)
         {
-            throw new NotImplementedException();
+            object[] ids = (ksCustomer_IDs ?? "").Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries).Select(id => (object)id.Trim()).ToArray();
+            RestoreSortedOrders(ids.Length == 0 ? "1=1" : "o.KSCustomer_ID IN (" + DbHelper.InList(1, ids.Length) + ")", ids);
+        }
+
+        /// <summary>
+        /// 有退款单（r，满足 where）的已配货订单（o）退回库存，转为 Restored；条件的参数从 @p1 开始。
+        /// </summary>
+        private static void RestoreSortedOrders(string where, params object[] args)
+        {
+            DataTable orders = DbHelper.GetTable("SELECT o.RetailOrderID FROM KS2_RetailOrder o WHERE o.Status=@p0 AND EXISTS (SELECT 1 FROM KS2_OnlineRefund r"
+                + " WHERE r.KSCustomer_ID=o.KSCustomer_ID AND r.EOrderID=o.EOrderID AND " + where + ")", new object[] { "Sorted" }.Concat(args).ToArray());
+            foreach (DataRow dr in orders.Rows)
+            {
+                using (DbHelper db = DbHelper.Open(true))
+                {
+                    ReturnStock(db, Convert.ToInt64(dr["RetailOrderID"]));
+                    db.Execute("UPDATE KS2_RetailOrder SET Status=@p0 WHERE RetailOrderID=@p1", "Restored", dr["RetailOrderID"]);
+                    db.Commit();
+                }
+            }
+            CommonExtend.Log.SaveLog("自动还原订单", $"还原{orders.Rows.Count}张已配货订单");
         }
 
         #endregion
