@@ -32,7 +32,7 @@ namespace Kingshop.Bll
         public void ExecVIPUp()
         {
             DataTable members = DbHelper.GetTable("SELECT o.KSCustomer_ID, o.BuyerNick, COUNT(*) AS Orders FROM KS2_RetailOrder o JOIN KS2_Customer c ON c.KSCustomer_ID=o.KSCustomer_ID"
-                + " WHERE c.PlatformID=@p0 AND o.Status=@p1 AND IFNULL(o.BuyerNick,'')<>'' GROUP BY o.KSCustomer_ID, o.BuyerNick", (int)EPlatform.JD, "Shipped");
+                + " WHERE c.PlatformID=@p0 AND o.Status=@p1 GROUP BY o.KSCustomer_ID, o.BuyerNick", (int)EPlatform.JD, "Shipped");
             foreach (DataRow dr in members.Rows)
             {
                 PlatformApi.Save("Member", dr["KSCustomer_ID"].ConvertToString(), dr["BuyerNick"].ConvertToString(), "", "", dr["Orders"].ConvertToInt(), "", "");
