@@ -104,6 +104,15 @@ namespace Kingshop.Bll
         }
 
         /// <summary>
+        /// 逗号（含全角逗号）分隔的编号，去掉空白与空项，作为 IN 列表的参数。
+        /// </summary>
+        internal static object[] SplitList(string list)
+        {
+            return (list ?? "").Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(id => id.Trim()).Where(id => id.Length > 0).Cast<object>().ToArray();
+        }
+
+        /// <summary>
         /// IN 列表的参数占位：InList(2, 3) = "@p2,@p3,@p4"。
         /// </summary>
         internal static string InList(int start, int count)

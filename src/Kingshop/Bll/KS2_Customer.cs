@@ -31,12 +31,12 @@ namespace Kingshop.Bll
         /// </summary>
         public List<KSCustomerEx> GetKS2CustomerForAutoStockSync(DataTable dtBarcode)
         {
-            if (dtBarcode == null || dtBarcode.Rows.Count == 0)
+            HashSet<string> barcodes = KS2_OnlineGoods.GetBarcodes(dtBarcode);
+            if (barcodes == null)
             {
                 return GetList("c.IsAutoStock=1");
             }
-            object[] barcodes = dtBarcode.Rows.Cast<DataRow>().Select(dr => (object)dr["Barcode"].ConvertToString()).ToArray();
-            return GetList("c.IsAutoStock=1 AND EXISTS (SELECT 1 FROM KS2_OnlineGoods g WHERE g.KSCustomer_ID=c.KSCustomer_ID AND g.Barcode IN (" + DbHelper.InList(4, barcodes.Length) + "))", barcodes);
+            return GetList("c.IsAutoStock=1 AND EXISTS (SELECT 1 FROM KS2_OnlineGoods g WHERE g.KSCustomer_ID=c.KSCustomer_ID AND g.Barcode IN (" + DbHelper.InList(4, barcodes.Count) + "))", barcodes.Cast<object>().ToArray());
         }
 
         public List<KSCustomerEx> GetKS2CustomerForAutoReturn()
@@ -102,8 +102,7 @@ namespace Kingshop.Bll
         /// </summary>
         public List<KSCustomerEx> GetKS2CustomerByFullUploadStock(string ksCustomer_IDs)
         {
-            object[] ids = (ksCustomer_IDs ?? "").Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(id => id.Trim()).Where(id => id.Length > 0).Cast<object>().ToArray();
+            object[] ids = DbHelper.SplitList(ksCustomer_IDs);
             if (ids.Length == 0)
             {
                 return GetList("c.IsAutoStock=1");

@@ -360,7 +360,7 @@ namespace Kingshop.Bll
         /// </summary>
         public void AutoSplitNoBarCodeRetailOrder(string ksCustomer_IDs, DateTime bTime, DateTime eTime)
         {
-            object[] ids = ksCustomer_IDs.Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries).Select(id => (object)id.Trim()).ToArray();
+            object[] ids = DbHelper.SplitList(ksCustomer_IDs);
             DataTable orders = DbHelper.GetTable("SELECT o.RetailOrderID, (SELECT COUNT(*) FROM KS2_RetailOrderDetail d WHERE d.RetailOrderID=o.RetailOrderID AND IFNULL(d.Barcode,'')<>'') AS BarcodeLines"
                 + " FROM KS2_RetailOrder o WHERE o.Status IN (@p0,@p1) AND o.DownloadTime>=@p2 AND o.DownloadTime<=@p3"
                 + " AND EXISTS (SELECT 1 FROM KS2_RetailOrderDetail d WHERE d.RetailOrderID=o.RetailOrderID AND IFNULL(d.Barcode,'')='')"
@@ -460,7 +460,7 @@ namespace Kingshop.Bll
         /// </summary>
         public void AutoRestoreRetailOrder(string ksCustomer_IDs)
         {
-            object[] ids = (ksCustomer_IDs ?? "").Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries).Select(id => (object)id.Trim()).ToArray();
+            object[] ids = DbHelper.SplitList(ksCustomer_IDs);
             RestoreSortedOrders(ids.Length == 0 ? "1=1" : "o.KSCustomer_ID IN (" + DbHelper.InList(1, ids.Length) + ")", ids);
         }
 
