@@ -100,13 +100,17 @@ namespace KingshopAutoSyncService.Tests
             {
                 new StockSyncThread().StartThread(true);
                 CustomTimers timer = CustomTimers.Get("AutoFullUploadStock");
+                // The time set for the next firings is read again after each run.
+                DateTime later = DateTime.Now.AddMinutes(2);
+                string ini = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KingshopAutoSync.ini");
+                System.IO.File.WriteAllText(ini, System.IO.File.ReadAllText(ini).Replace("AutoFullUploadStockTime=" + DateTime.Now.ToString("HH:mm"), "AutoFullUploadStockTime=" + later.ToString("HH:mm")));
                 timer.Immediately();
 
                 Assert.Equal("B1:4,B2:0", Stock("SS8"));
                 Assert.Equal("", Stock("SS9"));
                 Assert.Contains("[SS8]全量同步库存同步成功", NewLog());
                 DateTime next = DateTime.Now.AddMilliseconds(timer.Interval);
-                Assert.Equal(DateTime.Now.Date.AddDays(1).AddHours(DateTime.Now.Hour).AddMinutes(DateTime.Now.Minute), next.AddSeconds(-next.Second).AddMilliseconds(-next.Millisecond), TimeSpan.FromSeconds(1));
+                Assert.Equal(DateTime.Now.Date.AddDays(1).AddHours(later.Hour).AddMinutes(later.Minute), next.AddSeconds(-next.Second).AddMilliseconds(-next.Millisecond), TimeSpan.FromSeconds(1));
             }
             finally
             {
