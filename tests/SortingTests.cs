@@ -32,6 +32,34 @@ namespace KingshopAutoSyncService.Tests
         }
 
         [Fact]
+        public void SortingRunsWhileASingleThreadedDownloadIsBusy()
+        {
+            Configure("ExecutionMode=4");
+            Shop("SO17", "IsAutoDownload=1");
+            Db("INSERT INTO KS2_Stock VALUES ('W1','B1',5)");
+            long order = Order("SO17", "O1", "New", DateTime.Now, "B1:1");
+            System.Threading.Thread download;
+            using (DbHelper platform = DbHelper.Open("Data Source=" + PlatformFile, () => "", false))
+            {
+                // The download waits on the platform file while this holds it.
+                platform.Execute("BEGIN EXCLUSIVE");
+                download = new System.Threading.Thread(() => new StockSyncThread().StartThread(true));
+                download.Start();
+                for (int i = 0; i < 600 && !NewLog().Contains("店铺[SO17]的订单下载开始"); i++)
+                {
+                    System.Threading.Thread.Sleep(50);
+                }
+
+                new StockSyncThread().StartThread(true);
+
+                Assert.Contains("放弃执行尝试，原因：服务正在执行指定工作。", NewLog());
+                Assert.Equal("Sorted", Status(order));
+                platform.Execute("COMMIT");
+            }
+            download.Join();
+        }
+
+        [Fact]
         public void SplitLimitFollowsMaxSplitTimesAndLinesTakeTheFullestWarehouse()
         {
             Configure("ExecutionMode=5");

@@ -18,7 +18,7 @@ namespace KingshopAutoSyncService.Tests
     public abstract class TestBase
     {
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
-        private string _platformFile;
+        protected string PlatformFile { get; private set; }
         private string _logFile;
         private long _logStart;
 
@@ -29,11 +29,11 @@ namespace KingshopAutoSyncService.Tests
         protected void Configure(params string[] lines)
         {
             string id = Guid.NewGuid().ToString("N");
-            _platformFile = "p-" + id + ".db";
+            PlatformFile = "p-" + id + ".db";
             string service = string.Join(Environment.NewLine, lines.Where(l => !l.StartsWith("Time:")).Concat(new[] { "ExecutionMode=0" }));
             string time = string.Join(Environment.NewLine, lines.Where(l => l.StartsWith("Time:")).Select(l => l.Substring(5)));
             File.WriteAllText(Path.Combine(Dir, "KingshopAutoSync.ini"),
-                "[DataBase]\nConnectionString=Data Source=k-" + id + ".db\n[URL]\nPlatform=" + _platformFile + "\nRDS=https://grp1.rds.localhost\n"
+                "[DataBase]\nConnectionString=Data Source=k-" + id + ".db\n[URL]\nPlatform=" + PlatformFile + "\nRDS=https://grp1.rds.localhost\n"
                 + "[KingshopAutoSyncService]\n" + service + "\n[Time]\n" + time + "\n");
             _logFile = Path.Combine(Dir, "Log", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
             _logStart = File.Exists(_logFile) ? new FileInfo(_logFile).Length : 0;
@@ -93,7 +93,7 @@ namespace KingshopAutoSyncService.Tests
         /// </summary>
         protected void Platform(string kind, string shop, string recordId, string orderId, string barcode, int qty, string status, string value, DateTime modified)
         {
-            using (DbHelper db = DbHelper.Open("Data Source=" + _platformFile, () => "", false))
+            using (DbHelper db = DbHelper.Open("Data Source=" + PlatformFile, () => "", false))
             {
                 db.Execute("INSERT OR REPLACE INTO PlatformRecord VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8)", kind, shop, recordId, orderId, barcode, qty, status, value, modified);
             }
