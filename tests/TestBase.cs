@@ -38,6 +38,8 @@ namespace KingshopAutoSyncService.Tests
             _logFile = Path.Combine(Dir, "Log", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
             _logStart = File.Exists(_logFile) ? new FileInfo(_logFile).Length : 0;
             PlatformApi.Query("", "");
+            // A fresh database, as at a program start: promotions cached from the last test's go.
+            KS2_Common.ClearRPromoCache();
         }
 
         /// <summary>
