@@ -1,5 +1,5 @@
 using System;
-using System.Globalization;
+using CommonExtend;
 
 namespace Torvoza.Kingshop.Commons
 {
@@ -10,8 +10,7 @@ namespace Torvoza.Kingshop.Commons
         /// </summary>
         public static DateTime ToDateTime<T>(T value, DateTime defaultValue)
         {
-            DateTime result;
-            return value != null && DateTime.TryParse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out result) ? result : defaultValue;
+            return ((object)value).ConvertToDateTime() ?? defaultValue;
         }
     }
 }
