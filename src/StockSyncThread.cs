@@ -2392,13 +2392,14 @@ namespace KingshopAutoSyncService
 
 
                         string lastDownTime = _bllKS2_Options.GetOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType40);
+                        DateTime shopBTime = bTime;
                         if (!string.IsNullOrWhiteSpace(lastDownTime))
                         {
-                            DateTime.TryParse(lastDownTime, out bTime);
+                            DateTime.TryParse(lastDownTime, out shopBTime);
                         }
 
                         CommonExtend.Log.SaveLog("下载退款意向单", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");
-                        result = _bllKS2_OnlineRefund.DownAgIntentRefund(ksCustomerEx, bTime, minute);
+                        result = _bllKS2_OnlineRefund.DownAgIntentRefund(ksCustomerEx, shopBTime, minute);
                         if (result.Code > 0)
                         {
                             _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType40, minute.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -3516,13 +3517,14 @@ namespace KingshopAutoSyncService
                         {
                             result.Code = 1;
                             string lastDownTime = _bllKS2_Options.GetOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.ModifySkuDownLoadTime);
+                            DateTime shopBTime = bTime;
                             if (!string.IsNullOrWhiteSpace(lastDownTime))
                             {
-                                DateTime.TryParse(lastDownTime, out bTime);
+                                DateTime.TryParse(lastDownTime, out shopBTime);
                             }
 
                             CommonExtend.Log.SaveLog("下载自助修改SKU通知", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");
-                            result = _bllKS2_RetailOrder.DownModifySkuNotify(ksCustomerEx, bTime, minute);
+                            result = _bllKS2_RetailOrder.DownModifySkuNotify(ksCustomerEx, shopBTime, minute);
                             if (result.Code > 0)
                             {
                                 _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.ModifySkuDownLoadTime, minute.ToString("yyyy-MM-dd HH:mm:ss"));

@@ -86,14 +86,17 @@ namespace KingshopAutoSyncService.Tests
             Assert.Equal(0, Records("TmcUser", "RF5").Rows.Count);
             Assert.Equal("", new KS2_Options().GetOptions("RF5", EOptionsKey.OptionsType40));
 
+            // RF6 has no saved time of its own: it starts from GrandSaleBeginTime, not from RF5's.
+            new KS2_Options().SaveOptions("RF5", EOptionsKey.OptionsType40, DateTime.Now.AddHours(-36).ToString("yyyy-MM-dd HH:mm:ss"));
+            Platform("IntentRefund", "RF6", "I2", "E2", "B1", 1, "WAIT_SELLER_AGREE", "", DateTime.Now.AddDays(-5));
             Platform("GrandSale", "", "G", "", "", 0, "", DateTime.Now.AddDays(-10).ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now);
             new StockSyncThread().StartThread(true);
 
-            Assert.Equal("I1:1", string.Join(",", Query("SELECT RefundID, IsIntent FROM KS2_OnlineRefund").Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1])));
+            Assert.Equal("I1:1,I2:1", string.Join(",", Query("SELECT RefundID, IsIntent FROM KS2_OnlineRefund ORDER BY RefundID").Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1])));
             Assert.Equal("1,0", Records("TmcUser", "RF5").Rows.Count + "," + Records("TmcUser", "RF6").Rows.Count);
             Assert.Equal("grp1,grp1", Records("TmcGroup", "RF5").Rows[0]["Value"] + "," + Records("TmcGroup", "RF6").Rows[0]["Value"]);
             Assert.Equal("grp1", new KS2_Options().GetOptions("RF6", EOptionsKey.OptionsType41));
-            Assert.NotEqual("", new KS2_Options().GetOptions("RF5", EOptionsKey.OptionsType40));
+            Assert.NotEqual("", new KS2_Options().GetOptions("RF6", EOptionsKey.OptionsType40));
 
             Db("UPDATE KS2_Options SET OptionsValue='' WHERE OptionsKey='OptionsType40'");
             Platform("TmcGroup", "RF5", "RF5", "", "", 0, "", "gone", DateTime.Now);

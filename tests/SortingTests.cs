@@ -150,10 +150,13 @@ namespace KingshopAutoSyncService.Tests
         {
             Configure();
             Shop("SO9", "IsIntentRefund=1");
+            // SO12 comes first with a saved time; SO9, without one, starts from the default.
+            Shop("SO12", "IsIntentRefund=1");
+            new KS2_Options().SaveOptions("SO12", EOptionsKey.ModifySkuDownLoadTime, DateTime.Now.AddMinutes(-10).ToString("yyyy-MM-dd HH:mm:ss"));
             long open = Order("SO9", "M1", "New", DateTime.Now, "B1:1");
             long sorted = Order("SO9", "M2", "Sorted", DateTime.Now, "B1:1@W1");
-            Platform("ModifySku", "SO9", "N1", "M1", "B1", 0, "", "B2", DateTime.Now.AddMinutes(-1));
-            Platform("ModifySku", "SO9", "N2", "M2", "B1", 0, "", "B2", DateTime.Now.AddMinutes(-1));
+            Platform("ModifySku", "SO9", "N1", "M1", "B1", 0, "", "B2", DateTime.Now.AddHours(-1));
+            Platform("ModifySku", "SO9", "N2", "M2", "B1", 0, "", "B2", DateTime.Now.AddHours(-1));
 
             new StockSyncThread().StartThread(true);
 
