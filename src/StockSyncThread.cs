@@ -2761,7 +2761,7 @@ namespace KingshopAutoSyncService
                 {
                     Random rd = new Random();
                     // Uploads using one randomly chosen JD shop rather than every shop.
-                    _bllKS2_RetailOrder.UploadJDLog(list[rd.Next(0, list.Count - 1)]);
+                    _bllKS2_RetailOrder.UploadJDLog(list[rd.Next(0, list.Count)]);
                 }
             }
             catch (Exception ex)
@@ -3154,7 +3154,7 @@ namespace KingshopAutoSyncService
                         if (list != null && list.Count > 0)
                         {
                             Random rd = new Random();
-                            _bllKS2_RetailOrder.UploadSafeLogByPlatformID(list[rd.Next(0, list.Count - 1)]);
+                            _bllKS2_RetailOrder.UploadSafeLogByPlatformID(list[rd.Next(0, list.Count)]);
                         }
                     }
                     catch (Exception ex)

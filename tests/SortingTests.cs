@@ -220,7 +220,8 @@ namespace KingshopAutoSyncService.Tests
             Assert.Equal("1", new KS2_Options().GetOptions("SO14", EOptionsKey.OptionsType42));
             Assert.Equal("V1:Shipped,V2:Shipped", string.Join(",", Records("FullLink", "SO14").Rows.Cast<DataRow>().Select(r => r["RecordID"] + ":" + r["Status"]).OrderBy(x => x)));
             Assert.Equal(0, Records("FullLink", "SO16").Rows.Count);
-            Assert.Equal("V2:1", string.Join(",", Records("JDLog", "SO14").Rows.Cast<DataRow>().Select(r => r["Value"] + ":" + r["Qty"])));
+            // The JD log goes to one JD shop picked at random: SO14 (V2) or SO16 (V4).
+            Assert.Contains(string.Join("|", new[] { "SO14", "SO16" }.Select(s => string.Join(",", Records("JDLog", s).Rows.Cast<DataRow>().Select(r => r["Value"] + ":" + r["Qty"])))), new[] { "V2:1|", "|V4:1" });
             Assert.Equal("V3:1", string.Join(",", Records("SafeLog", "SO15").Rows.Cast<DataRow>().Select(r => r["Value"] + ":" + r["Qty"])));
         }
     }
