@@ -758,7 +758,7 @@ namespace KingshopAutoSyncService
         /// <summary>
         /// 创建多线程同步库存
         /// </summary>
-        private void StockSyncThreadCreate(List<KSCustomerEx> matchCustomers, DataTable dtBarcode, bool isRunNow)
+        private void StockSyncThreadCreate(List<KSCustomerEx> matchCustomers, DataTable dtBarcode, bool isRunNow, bool waitOrderDownload = true)
         {
             if (matchCustomers.Count > 0)
             {
@@ -766,8 +766,10 @@ namespace KingshopAutoSyncService
                 bool isEnableMultiThreaded = Utils.ReadFromPrivateProfile("KingshopAutoSync", "KingshopAutoSyncService", "EnableMultiThreaded").ConvertToBool();
                 int downloadThreadQuantity = isEnableMultiThreaded ? maxThreadQuantity.ConvertToInt() : 0;
                 // Only on the first multi-threaded stock dispatch does this wait until every
-                // order-download worker has finished. Later dispatches do not wait.
-                if (_isFirstStockSync && (downloadThreadQuantity > 0 && downloadThreadQuantity <= 100))
+                // order-download worker has finished. Later dispatches do not wait, nor does a
+                // download worker's own instant sync (waitOrderDownload false), which would
+                // otherwise wait for itself.
+                if (waitOrderDownload && _isFirstStockSync && (downloadThreadQuantity > 0 && downloadThreadQuantity <= 100))
                 {
                     CommonExtend.Log.SaveLog("自动同步库存", "第一次运行，等待订单下载任务结束。");
                     while (lsOrderDownloadTask.Count > 0)
@@ -775,7 +777,10 @@ namespace KingshopAutoSyncService
                         Thread.Sleep(1);
                     }
                 }
-                _isFirstStockSync = false;
+                if (waitOrderDownload)
+                {
+                    _isFirstStockSync = false;
+                }
 
                 // The stock pool size comes from StockSyncThreadQuantity, but the multi-thread
                 // switch is the same EnableMultiThreaded flag. Values outside 1–100 fall back to
@@ -1452,7 +1457,7 @@ namespace KingshopAutoSyncService
                             }
                             if (dtBarcode != null && dtBarcode.Rows.Count > 0)
                             {
-                                StockSyncThreadCreate(matchCustomers, dtBarcode, false);
+                                StockSyncThreadCreate(matchCustomers, dtBarcode, false, false);
                             }
                         }
                     }

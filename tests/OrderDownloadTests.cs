@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using Kingshop.Entity;
 using Kingshop.Bll;
 using Xunit;
@@ -130,22 +132,20 @@ namespace KingshopAutoSyncService.Tests
         }
 
         [Fact]
-        public void InstantStockSyncOnWorkersSkipsShopWithinStockInterval()
+        public async Task InstantStockSyncOnWorkersSkipsShopWithinStockInterval()
         {
-            // The first multi-threaded stock dispatch waits for every download worker, the one
-            // that calls it included; a sequential sync first uses up that wait.
-            Configure("ExecutionMode=2");
-            Shop("OD12", "IsAutoDownload=1, IsAutoStock=1, StockInterval=60");
-            new StockSyncThread().StartThread(true);
-            Db("UPDATE KS2_Customer SET IsAutoStock=0");
+            Configure("ExecutionMode=1", "EnableMultiThreaded=1", "OrderDownloadThreadQuantity=2", "StockSyncThreadQuantity=2");
+            // As at a program start: the first stock dispatch is still to come.
+            typeof(StockSyncThread).GetField("_isFirstStockSync", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+            Shop("OD12", "IsAutoDownload=1, StockInterval=60");
             new KS2_Options().SaveOptions("OD12", EOptionsKey.OptionsType15, "1");
             Db("INSERT INTO KS2_OnlineGoods VALUES ('OD12','K','B1',0)");
-            string ini = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KingshopAutoSync.ini");
-            File.WriteAllText(ini, File.ReadAllText(ini).Replace("ExecutionMode=2", "ExecutionMode=1\nEnableMultiThreaded=1\nOrderDownloadThreadQuantity=2\nStockSyncThreadQuantity=2"));
             new KS2_Options().SaveOptions("OD12", EOptionsKey.OptionsType19, DateTime.Now.AddMinutes(-10).ToString("yyyy-MM-dd HH:mm:ss"));
             Platform("Order", "OD12", "E1", "", "B1", 1, "S", "", DateTime.Now.AddHours(-1));
 
-            new StockSyncThread().StartThread(true);
+            // The worker's instant sync does not wait for the download workers, itself included.
+            Task run = Task.Run(() => new StockSyncThread().StartThread(true));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromMinutes(2))));
             Assert.Equal(0, Records("Stock", "OD12").Rows.Count);
 
             new KS2_Options().SaveOptions("OD12", EOptionsKey.OptionsType19, DateTime.Now.AddMinutes(-70).ToString("yyyy-MM-dd HH:mm:ss"));
