@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using Kingshop.Bll;
 using Kingshop.Entity;
 using Torvoza.Kingshop.Commons;
@@ -88,14 +89,16 @@ namespace KingshopAutoSyncService.Tests
         [Fact]
         public void FullUploadRunsAtItsTimeAndNextFiresTheNextDay()
         {
-            while (DateTime.Now.Second > 50)
+            while (DateTime.Now.Second > 40)
             {
                 System.Threading.Thread.Sleep(1000);
             }
-            Configure("IsOpenAutoFullUploadStock=1", "AutoFullUploadStockTime=" + DateTime.Now.ToString("HH:mm"), "AutoFullUploadStockCustomer=SS8");
+            string time = DateTime.Now.ToString("HH:mm");
+            Configure("IsOpenAutoFullUploadStock=1", "AutoFullUploadStockTime=" + time, "AutoFullUploadStockCustomer=SS8");
             Shop("SS8");
             Shop("SS9", "IsAutoStock=1");
             SeedGoods("SS8", "SS9");
+            FieldInfo status = typeof(StockSyncThread).GetField("StockSyncThreadStatus", BindingFlags.NonPublic | BindingFlags.Static);
             try
             {
                 new StockSyncThread().StartThread(true);
@@ -111,9 +114,24 @@ namespace KingshopAutoSyncService.Tests
                 Assert.Contains("[SS8]全量同步库存同步成功", NewLog());
                 DateTime next = DateTime.Now.AddMilliseconds(timer.Interval);
                 Assert.Equal(DateTime.Now.Date.AddDays(1).AddHours(later.Hour).AddMinutes(later.Minute), next.AddSeconds(-next.Second).AddMilliseconds(-next.Millisecond), TimeSpan.FromSeconds(1));
+
+                // At its time while stock sync runs, the run is put off until the sync has ended,
+                // even when that is past the minute.
+                Db("UPDATE KS2_Stock SET Qty=5 WHERE Barcode='B1'");
+                status.SetValue(null, 1);
+                timer.Immediately();
+                Assert.Equal("B1:4,B2:0", Stock("SS8"));
+                while (DateTime.Now.ToString("HH:mm") == time)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+                status.SetValue(null, 0);
+                timer.Immediately();
+                Assert.Equal("B1:5,B2:0", Stock("SS8"));
             }
             finally
             {
+                status.SetValue(null, 0);
                 CustomTimers.Delete("AutoFullUploadStock");
             }
         }
