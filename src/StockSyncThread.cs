@@ -2398,9 +2398,9 @@ namespace KingshopAutoSyncService
 
                         string lastDownTime = _bllKS2_Options.GetOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType40);
                         DateTime shopBTime = bTime;
-                        if (!string.IsNullOrWhiteSpace(lastDownTime))
+                        if (!string.IsNullOrWhiteSpace(lastDownTime) && DateTime.TryParse(lastDownTime, out DateTime savedTime))
                         {
-                            DateTime.TryParse(lastDownTime, out shopBTime);
+                            shopBTime = savedTime;
                         }
 
                         CommonExtend.Log.SaveLog("下载退款意向单", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");
@@ -3525,9 +3525,9 @@ namespace KingshopAutoSyncService
                             result.Code = 1;
                             string lastDownTime = _bllKS2_Options.GetOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.ModifySkuDownLoadTime);
                             DateTime shopBTime = bTime;
-                            if (!string.IsNullOrWhiteSpace(lastDownTime))
+                            if (!string.IsNullOrWhiteSpace(lastDownTime) && DateTime.TryParse(lastDownTime, out DateTime savedTime))
                             {
-                                DateTime.TryParse(lastDownTime, out shopBTime);
+                                shopBTime = savedTime;
                             }
 
                             CommonExtend.Log.SaveLog("下载自助修改SKU通知", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");

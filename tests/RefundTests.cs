@@ -90,6 +90,10 @@ namespace KingshopAutoSyncService.Tests
             new KS2_Options().SaveOptions("RF5", EOptionsKey.OptionsType40, DateTime.Now.AddHours(-36).ToString("yyyy-MM-dd HH:mm:ss"));
             Platform("IntentRefund", "RF6", "I2", "E2", "B1", 1, "WAIT_SELLER_AGREE", "", DateTime.Now.AddDays(-5));
             Platform("GrandSale", "", "G", "", "", 0, "", DateTime.Now.AddDays(-10).ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now);
+            // A saved time that does not parse counts as none: RF11 starts from GrandSaleBeginTime too.
+            Shop("RF11", "IsIntentRefund=1");
+            new KS2_Options().SaveOptions("RF11", EOptionsKey.OptionsType40, "not a time");
+            Platform("IntentRefund", "RF11", "I3", "E3", "B1", 1, "WAIT_SELLER_AGREE", "", DateTime.Now.AddDays(-20));
             new StockSyncThread().StartThread(true);
 
             Assert.Equal("I1:1,I2:1", string.Join(",", Query("SELECT RefundID, IsIntent FROM KS2_OnlineRefund ORDER BY RefundID").Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1])));

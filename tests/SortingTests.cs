@@ -157,10 +157,15 @@ namespace KingshopAutoSyncService.Tests
             long sorted = Order("SO9", "M2", "Sorted", DateTime.Now, "B1:1@W1");
             Platform("ModifySku", "SO9", "N1", "M1", "B1", 0, "", "B2", DateTime.Now.AddHours(-1));
             Platform("ModifySku", "SO9", "N2", "M2", "B1", 0, "", "B2", DateTime.Now.AddHours(-1));
+            // A saved time that does not parse counts as none: SO18 starts from the default, after this notice.
+            Shop("SO18", "IsIntentRefund=1");
+            new KS2_Options().SaveOptions("SO18", EOptionsKey.ModifySkuDownLoadTime, "not a time");
+            long early = Order("SO18", "M3", "New", DateTime.Now, "B1:1");
+            Platform("ModifySku", "SO18", "N3", "M3", "B1", 0, "", "B2", new DateTime(2020, 6, 1));
 
             new StockSyncThread().StartThread(true);
 
-            Assert.Equal("B2,B1", string.Join(",", new[] { open, sorted }.Select(id => DbHelper.GetScalar("SELECT Barcode FROM KS2_RetailOrderDetail WHERE RetailOrderID=@p0", id))));
+            Assert.Equal("B2,B1,B1", string.Join(",", new[] { open, sorted, early }.Select(id => DbHelper.GetScalar("SELECT Barcode FROM KS2_RetailOrderDetail WHERE RetailOrderID=@p0", id))));
             Assert.NotEqual("", new KS2_Options().GetOptions("SO9", EOptionsKey.ModifySkuDownLoadTime));
         }
 
