@@ -799,16 +799,22 @@ namespace KingshopAutoSyncService
                 {
                     // Only one dispatch loop runs at a time. A call made while one is active
                     // returns at once, and its shops are not queued.
-                    if (_isExcDistributeStock)
+                    lock (lsStockSyncTask)
                     {
-                        CommonExtend.Log.SaveLog("自动同步库存", "线程分配正在运行，跳过。");
-                        return;
+                        if (_isExcDistributeStock)
+                        {
+                            CommonExtend.Log.SaveLog("自动同步库存", "线程分配正在运行，跳过。");
+                            return;
+                        }
+                        _isExcDistributeStock = true;
                     }
 
                     try
                     {
-                        _isExcDistributeStock = true;
-                        CommonExtend.Log.SaveLog("自动同步库存", "设置的线程数量：" + threadQuantity + ";当前正在运行的线程数：" + lsStockSyncTask.Count + ";当前正在运行线程平台：" + string.Join("、", dicStockSyncLock.ToList().Where(x => x.Value.StateCode == 1).Select(x => x.Key).ToArray()));
+                        lock (dicStockSyncLock)
+                        {
+                            CommonExtend.Log.SaveLog("自动同步库存", "设置的线程数量：" + threadQuantity + ";当前正在运行的线程数：" + lsStockSyncTask.Count + ";当前正在运行线程平台：" + string.Join("、", dicStockSyncLock.ToList().Where(x => x.Value.StateCode == 1).Select(x => x.Key).ToArray()));
+                        }
                         foreach (KSCustomerEx ksCustomerEx in matchCustomers)
                         {
                             // There is a 5-second pause before every shop, so dispatching n shops
@@ -832,7 +838,7 @@ namespace KingshopAutoSyncService
                             if (loopNum < 0)
                             {
                                 CommonExtend.Log.SaveLog("自动同步库存", "等待时间过长，退出。");
-                                return;
+                                break;
                             }
                             CommonExtend.Log.SaveLog("自动同步库存", "店铺[" + ksCustomerEx.KSCustomer_ID + "]的线程分配成功");
 
@@ -1166,7 +1172,10 @@ namespace KingshopAutoSyncService
                     try
                     {
                         _isExcDistributeOrder = true;
-                        CommonExtend.Log.SaveLog("自动下载订单", "设置的线程数量：" + threadQuantity + ";当前正在运行的线程数：" + lsOrderDownloadTask.Count + ";当前正在运行线程平台：" + string.Join("、", dicOrderDownloadLock.ToList().Where(x=>x.Value.StateCode==1).Select(x => x.Key).ToArray()));
+                        lock (dicOrderDownloadLock)
+                        {
+                            CommonExtend.Log.SaveLog("自动下载订单", "设置的线程数量：" + threadQuantity + ";当前正在运行的线程数：" + lsOrderDownloadTask.Count + ";当前正在运行线程平台：" + string.Join("、", dicOrderDownloadLock.ToList().Where(x=>x.Value.StateCode==1).Select(x => x.Key).ToArray()));
+                        }
                         foreach (KSCustomerEx ksCustomerEx in matchCustomers)
                         {
                             Thread.Sleep(5000);
