@@ -3441,25 +3441,25 @@ namespace KingshopAutoSyncService
                     millisecond = (m - now).TotalMilliseconds;
                     CommonExtend.Log.SaveLog("全量同步库存", "全量同步库存任务时间已过今天不运行，下次运行时间" + m.ToString() + "。");
                 }
-                KSCustomerEx pendingRun = null;
+                bool isRunPending = false;
                 timer = CustomTimers.Add(key, null, (ksCustomer) =>
                 {
                     string customerId = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "AutoFullUploadStockCustomer");
                     // A firing does nothing unless the clock matches the configured HH-mm or a
-                    // deferred run is pending, which is signalled by a non-null pendingRun.
-                    if (!DateTime.Now.ToString("HH-mm").Equals(timestr) && pendingRun == null)
+                    // deferred run is pending (isRunPending).
+                    if (!DateTime.Now.ToString("HH-mm").Equals(timestr) && !isRunPending)
                     {
                     }
                     else if (StockSyncThreadStatus != 0)
                     {
                         // While stock sync is active, this marks a pending run and retries every
                         // 30 s.
-                        pendingRun = new KSCustomerEx();
+                        isRunPending = true;
                         timer.Interval = 30 * 1000;
                     }
                     else
                     {
-                        pendingRun = null;
+                        isRunPending = false;
                         List<KSCustomerEx> ls = _bllKS2_Customer.GetKS2CustomerByFullUploadStock(customerId);
                         if (ls != null && ls.Count > 0)
                         {
