@@ -326,7 +326,6 @@ namespace KingshopAutoSyncService
 
                 NoCheckExecingMethod(isRunNow);
 
-                bool useStandardAutoRestore = false;
                 if (GetIniOptions("AutoExecVipUp"))
                 {
                     if (!isRunNow)
@@ -2032,7 +2031,6 @@ namespace KingshopAutoSyncService
                 CommonExtend.Log.SaveLog("自动下载换货单", "放弃下载换货单尝试，原因：订单下载正在执行。");
                 return;
             }
-            DateTime dtnow = DateTime.Now;
             try
             {
                 _isExecingExchange = true;
@@ -2369,8 +2367,7 @@ namespace KingshopAutoSyncService
                     CommonExtend.Log.SaveLog("下载退款意向单", "没有需要下载退款意向单的店铺");
                 }
 
-                ApiResult result = new ApiResult();
-                result = _bllKS2_OnlineRefund.GetGrandSaleOptions();
+                ApiResult result = _bllKS2_OnlineRefund.GetGrandSaleOptions();
                 // A Code of 0 from GetGrandSaleOptions ends the run before any shop is processed.
                 if (result.Code == 0)
                 {
@@ -2869,7 +2866,7 @@ namespace KingshopAutoSyncService
                             if (string.IsNullOrEmpty(value))
                             {
                                 result = _bllKS2_RetailOrder.QimenTradeUserAdd(ksCustomerEx);
-                                ksCustomerFullLink[ksCustomerEx.KSCustomer_ID] = result.Code == 1 ? true : false;
+                                ksCustomerFullLink[ksCustomerEx.KSCustomer_ID] = result.Code == 1;
                                 _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType42, result.Code == 1 ? "1" : "0");
                             }
                             else
@@ -3103,7 +3100,7 @@ namespace KingshopAutoSyncService
                 }
                 int execTime = CommonExtend.ConvertService.ConvertToInt(value);
                 // AddHours wraps past midnight, so for example 26 gives hour 2.
-                if (execTime == -1 || DateTime.Now.Hour != DateTime.Now.Date.AddHours((double)execTime).Hour)
+                if (execTime == -1 || DateTime.Now.Hour != DateTime.Now.Date.AddHours(execTime).Hour)
                 {
                     return;
                 }
@@ -3732,7 +3729,7 @@ namespace KingshopAutoSyncService
             finally
             {
                 _isExecingDownloadOnlineGoods = false;
-                CommonExtend.Log.SaveLog("下载线上商品", $"结束下载");
+                CommonExtend.Log.SaveLog("下载线上商品", "结束下载");
             }
         }
         #endregion
