@@ -93,7 +93,7 @@ namespace KingshopAutoSyncService
         DateTime? _AutoExecingAutoRestoreTime = null;
         static bool _isExecingReturnAutoRestore = false;
 
-        static DateTime? _ReturnAutoRestorekLastTime = null;
+        static DateTime? _ReturnAutoRestoreLastTime = null;
         static bool _isExecingAutoRefuseOrder = false;
 
         static DateTime? _AutoRefuseOrderLastTime = null;
@@ -784,8 +784,8 @@ namespace KingshopAutoSyncService
                 // The stock pool size comes from StockSyncThreadQuantity, but the multi-thread
                 // switch is the same EnableMultiThreaded flag. Values outside 1–100 fall back to
                 // the sequential loop.
-                string maxThreadQuantity1 = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "StockSyncThreadQuantity");
-                int threadQuantity = isEnableMultiThreaded ? maxThreadQuantity1.ConvertToInt() : 0;
+                string maxStockThreadQuantity = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "StockSyncThreadQuantity");
+                int threadQuantity = isEnableMultiThreaded ? maxStockThreadQuantity.ConvertToInt() : 0;
                 // This is nonzero while stock dispatch or single-threaded sync is in progress. The
                 // full-upload timer postpones itself by 30 s while it is set.
                 StockSyncThreadStatus = 1;
@@ -1799,19 +1799,19 @@ namespace KingshopAutoSyncService
 
                 // Counts for state codes 1–6 are reported. Rows with any other state are not
                 // counted.
-                int a = dtResult.Select("State=1").Length;//一次配齐
-                int b = dtResult.Select("State=2").Length;//拆单配齐
-                int c = dtResult.Select("State=3").Length;//有货但不足货
-                int d = dtResult.Select("State=4").Length;//没货
-                int e = dtResult.Select("State=5").Length;//拆分次数超过限制
-                int f = dtResult.Select("State=6").Length;//赠品不能单独配货
+                int oneTimeCount = dtResult.Select("State=1").Length;//一次配齐
+                int splitCount = dtResult.Select("State=2").Length;//拆单配齐
+                int shortCount = dtResult.Select("State=3").Length;//有货但不足货
+                int noStockCount = dtResult.Select("State=4").Length;//没货
+                int overSplitCount = dtResult.Select("State=5").Length;//拆分次数超过限制
+                int giftOnlyCount = dtResult.Select("State=6").Length;//赠品不能单独配货
                 StringBuilder orderMsg = new StringBuilder();
-                orderMsg.AppendFormat("【一次配齐:{0}】", a);
-                orderMsg.AppendFormat("【拆单配齐:{0}】", b);
-                orderMsg.AppendFormat("【缺货:{0}】", c);
-                orderMsg.AppendFormat("【无货:{0}】", d);
-                orderMsg.AppendFormat("【拆分次数超过限制:{0}】", e);
-                orderMsg.AppendFormat("【赠品不能单独配货:{0}】", f);
+                orderMsg.AppendFormat("【一次配齐:{0}】", oneTimeCount);
+                orderMsg.AppendFormat("【拆单配齐:{0}】", splitCount);
+                orderMsg.AppendFormat("【缺货:{0}】", shortCount);
+                orderMsg.AppendFormat("【无货:{0}】", noStockCount);
+                orderMsg.AppendFormat("【拆分次数超过限制:{0}】", overSplitCount);
+                orderMsg.AppendFormat("【赠品不能单独配货:{0}】", giftOnlyCount);
 
                 result.Code = 1;
                 result.Msg = orderMsg.ToString();
@@ -2348,19 +2348,19 @@ namespace KingshopAutoSyncService
             {
                 _isExecingDownAgIntentRefund = true;
                 string currentGroupName = GetGroupName();
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_downAgIntentRefundLastTime != null)
                     {
                         // The interval is fixed at 30 minutes and is not configurable.
-                        if (((DateTime)_downAgIntentRefundLastTime).AddMinutes(30) > minute)
+                        if (((DateTime)_downAgIntentRefundLastTime).AddMinutes(30) > now)
                         {
                             return;
                         }
                     }
                 }
-                _downAgIntentRefundLastTime = minute;
+                _downAgIntentRefundLastTime = now;
                 List<KSCustomerEx> ls = _bllKS2_Customer.GetKS2CustomerInfoForDownAgIntentRefund();
                 if (ls.Count == 0)
                 {
@@ -2410,10 +2410,10 @@ namespace KingshopAutoSyncService
                         }
 
                         CommonExtend.Log.SaveLog("下载退款意向单", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");
-                        result = _bllKS2_OnlineRefund.DownAgIntentRefund(ksCustomerEx, shopBTime, minute);
+                        result = _bllKS2_OnlineRefund.DownAgIntentRefund(ksCustomerEx, shopBTime, now);
                         if (result.Code > 0)
                         {
-                            _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType40, minute.ToString("yyyy-MM-dd HH:mm:ss"));
+                            _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType40, now.ToString("yyyy-MM-dd HH:mm:ss"));
                         }
                     }
                     catch (Exception ex)
@@ -2453,12 +2453,12 @@ namespace KingshopAutoSyncService
             {
                 _isExecingDownJITXWaitOrder = true;
                 int macthMin = Utils.ReadFromPrivateProfile(this._iniName, "Time", "DownJitXWaitDeliveryOrderMin").ConvertToInt();
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_DownJITXWaitOrderLastTime != null)
                     {
-                        if (((DateTime)_DownJITXWaitOrderLastTime).AddMinutes(macthMin) > minute)
+                        if (((DateTime)_DownJITXWaitOrderLastTime).AddMinutes(macthMin) > now)
                         {
                             return;
                         }
@@ -2472,7 +2472,7 @@ namespace KingshopAutoSyncService
                 }
                 // The last-run time is recorded only once shops exist, so an empty list is retried
                 // on the next call.
-                _DownJITXWaitOrderLastTime = minute;
+                _DownJITXWaitOrderLastTime = now;
 
                 ApiResult result = new ApiResult();
                 foreach (KSCustomerEx ksCustomerEx in ls)
@@ -2480,7 +2480,7 @@ namespace KingshopAutoSyncService
                     try
                     {
                         result.Code = 1;
-                        DateTime bTime = minute.AddDays(-7);
+                        DateTime bTime = now.AddDays(-7);
                         string operateOption = _bllKS2_Options.GetOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType43);
                         if (!string.IsNullOrWhiteSpace(operateOption))
                         {
@@ -2488,15 +2488,15 @@ namespace KingshopAutoSyncService
                         }
                         // The start is clamped to at most 7 days back. For example, a saved value
                         // 10 days old becomes now minus 7 days.
-                        if (bTime < minute.AddDays(-7))
+                        if (bTime < now.AddDays(-7))
                         {
-                            bTime = minute.AddDays(-7);
+                            bTime = now.AddDays(-7);
                         }
                         CommonExtend.Log.SaveLog("下载JITX待寻仓订单", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");
-                        result = _bllKS2_RetailOrder.DownJitXOrder(ksCustomerEx, bTime, minute);
+                        result = _bllKS2_RetailOrder.DownJitXOrder(ksCustomerEx, bTime, now);
                         if (result.Code > 0)
                         {
-                            _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType43, minute.ToString("yyyy-MM-dd HH:mm:ss"));
+                            _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType43, now.ToString("yyyy-MM-dd HH:mm:ss"));
                         }
                     }
                     catch (Exception ex)
@@ -2556,12 +2556,12 @@ namespace KingshopAutoSyncService
             {
                 _isExecingDownJITXChangeWarehouseApply = true;
                 int macthMin = CommonExtend.ConvertService.ConvertToInt(CommonExtend.Utils.ReadFromPrivateProfile(this._iniName, "Time", "DownJitXChangeWarehouseApplyMin"));
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_DownJITXChangeWarehouseApplyLastTime != null)
                     {
-                        if (((DateTime)_DownJITXChangeWarehouseApplyLastTime).AddMinutes(macthMin) > minute)
+                        if (((DateTime)_DownJITXChangeWarehouseApplyLastTime).AddMinutes(macthMin) > now)
                         {
                             return;
                         }
@@ -2573,7 +2573,7 @@ namespace KingshopAutoSyncService
                     CommonExtend.Log.SaveLog("下载JITX待寻仓订单", "没有需要下载的店铺");
                     return;
                 }
-                _DownJITXChangeWarehouseApplyLastTime = minute;
+                _DownJITXChangeWarehouseApplyLastTime = now;
 
                 ApiResult result = new ApiResult();
                 foreach (KSCustomerEx ksCustomerEx in ls)
@@ -2581,21 +2581,21 @@ namespace KingshopAutoSyncService
                     try
                     {
                         result.Code = 1;
-                        DateTime bTime = minute.AddDays(-7);
+                        DateTime bTime = now.AddDays(-7);
                         string operateOption = _bllKS2_Options.GetOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType44);
                         if (!string.IsNullOrWhiteSpace(operateOption))
                         {
                             DateTime.TryParse(operateOption, out bTime);
                         }
-                        if (bTime < minute.AddDays(-7))
+                        if (bTime < now.AddDays(-7))
                         {
-                            bTime = minute.AddDays(-7);
+                            bTime = now.AddDays(-7);
                         }
                         CommonExtend.Log.SaveLog("下载JITX订单改仓工单", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");
-                        result = _bllKS2_RetailOrder.DownJitXChangeWarehouseApply(ksCustomerEx, bTime, minute);
+                        result = _bllKS2_RetailOrder.DownJitXChangeWarehouseApply(ksCustomerEx, bTime, now);
                         if (result.Code > 0)
                         {
-                            _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType44, minute.ToString("yyyy-MM-dd HH:mm:ss"));
+                            _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.OptionsType44, now.ToString("yyyy-MM-dd HH:mm:ss"));
                         }
                     }
                     catch (Exception ex)
@@ -2659,18 +2659,18 @@ namespace KingshopAutoSyncService
                 {
                     macthMin = 0;
                 }
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_AutoExecingAutoRestoreTime != null)
                     {
-                        if (((DateTime)_AutoExecingAutoRestoreTime).AddMinutes(macthMin) > minute)
+                        if (((DateTime)_AutoExecingAutoRestoreTime).AddMinutes(macthMin) > now)
                         {
                             return;
                         }
                     }
                 }
-                _AutoExecingAutoRestoreTime = minute;
+                _AutoExecingAutoRestoreTime = now;
             }
             catch (Exception ex)
             {
@@ -2702,18 +2702,18 @@ namespace KingshopAutoSyncService
                     // Defaults to 24 hours when the setting is missing or not positive.
                     macthMin = 24;
                 }
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_AutoExecVIPUpLastTime != null)
                     {
-                        if (((DateTime)_AutoExecVIPUpLastTime).AddHours(macthMin) > minute)
+                        if (((DateTime)_AutoExecVIPUpLastTime).AddHours(macthMin) > now)
                         {
                             return;
                         }
                     }
                 }
-                _AutoExecVIPUpLastTime = minute;
+                _AutoExecVIPUpLastTime = now;
 
                 CommonExtend.Log.SaveLog("执行VIP升级", "开始执行VIP升级");
                 _bllKS2_Delivery.ExecVIPUp();
@@ -2755,18 +2755,18 @@ namespace KingshopAutoSyncService
             try
             {
                 _isExecingUPloadJDLog = true;
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_UPloadJDLogLastTime != null)
                     {
-                        if (((DateTime)_UPloadJDLogLastTime).AddMinutes(30) > minute)
+                        if (((DateTime)_UPloadJDLogLastTime).AddMinutes(30) > now)
                         {
                             return;
                         }
                     }
                 }
-                _UPloadJDLogLastTime = minute;
+                _UPloadJDLogLastTime = now;
                 List<KSCustomerEx> list = _bllKS2_Customer.GetAllKsCustomerForPlatformID((int)EPlatform.JD);
                 if (list != null && list.Count > 0)
                 {
@@ -2786,16 +2786,16 @@ namespace KingshopAutoSyncService
         }
 
         //线上授权账户许可权先判断当前类表中是否存在如果存在则不处理不存在则添加
-        private bool TmcUserPermit(KSCustomerEx ksCustomerId, string currentGroupName)
+        private bool TmcUserPermit(KSCustomerEx ksCustomerEx, string currentGroupName)
         {
             bool result = true;
             // Relies on DownAgIntentRefund having filled the group dictionary for this shop first.
             // A missing key throws.
-            string groupName = ksCustomerGroupName[ksCustomerId.KSCustomer_ID.Trim()];
+            string groupName = ksCustomerGroupName[ksCustomerEx.KSCustomer_ID.Trim()];
             //线上授权
             if (string.IsNullOrWhiteSpace(groupName))
             {
-                result = _bllKS2_OnlineRefund.TmcUserPermit(ksCustomerId);
+                result = _bllKS2_OnlineRefund.TmcUserPermit(ksCustomerEx);
                 if (!result)
                 {
                     return result;
@@ -2812,11 +2812,11 @@ namespace KingshopAutoSyncService
             {
                 // Moves the shop into the current group when it has none or has a different one.
                 // The cache is updated only on success.
-                result = _bllKS2_OnlineRefund.TmcGroupAdd(ksCustomerId, currentGroupName);
+                result = _bllKS2_OnlineRefund.TmcGroupAdd(ksCustomerEx, currentGroupName);
                 //分组成功后添加到集合存储
                 if (result)
                 {
-                    ksCustomerGroupName[ksCustomerId.KSCustomer_ID.Trim()] = currentGroupName;
+                    ksCustomerGroupName[ksCustomerEx.KSCustomer_ID.Trim()] = currentGroupName;
                 }
             }
             return result;
@@ -3142,18 +3142,18 @@ namespace KingshopAutoSyncService
             try
             {
                 _isExecingUPloadSafeLog = true;
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_UPloadSafeLogLastTime != null)
                     {
-                        if (((DateTime)_UPloadSafeLogLastTime).AddMinutes(30) > minute)
+                        if (((DateTime)_UPloadSafeLogLastTime).AddMinutes(30) > now)
                         {
                             return;
                         }
                     }
                 }
-                _UPloadSafeLogLastTime = minute;
+                _UPloadSafeLogLastTime = now;
                 // One upload per platform in this list, each using a randomly chosen shop. A
                 // failure on one platform does not stop the others.
                 var platformIDs = new List<int>() { (int)EPlatform.TaobaoGlobal, (int)EPlatform.TaobaoGlobalGJ, (int)EPlatform.TaobaoGlobalInter };
@@ -3210,7 +3210,7 @@ namespace KingshopAutoSyncService
                     // Defaults to 10 minutes when the interval is 0.
                     timeInterval = 600000;
                 }
-                timer = CustomTimers.Add(key, null, (ksCustomer) =>
+                timer = CustomTimers.Add(key, null, (state) =>
                 {
                     CommonExtend.Log.SaveLog(key, "执行自动还原退款意向的零售订单开始");
                     _bllKS2_RetailOrder.AutoRestoreRetailOrderByIntentRefund();
@@ -3241,19 +3241,19 @@ namespace KingshopAutoSyncService
             try
             {
                 _isExecingPushCustomerInfo = true;
-                DateTime minute = DateTime.Now;
+                DateTime now = DateTime.Now;
                 if (!isRunNow)
                 {
                     if (_PushCustomerInfoLastTime != null)
                     {
                         // Runs at most once per 24 hours in scheduled mode.
-                        if (((DateTime)_PushCustomerInfoLastTime).AddDays(1) > minute)
+                        if (((DateTime)_PushCustomerInfoLastTime).AddDays(1) > now)
                         {
                             return;
                         }
                     }
                 }
-                _PushCustomerInfoLastTime = minute;
+                _PushCustomerInfoLastTime = now;
                 _bllKS2_Customer.PushCustomerInfo();
             }
             catch (Exception ex)
@@ -3291,9 +3291,9 @@ namespace KingshopAutoSyncService
                 {
                     macthMin = 5;
                 }
-                if (_ReturnAutoRestorekLastTime != null)
+                if (_ReturnAutoRestoreLastTime != null)
                 {
-                    if (((DateTime)_ReturnAutoRestorekLastTime).AddMinutes(macthMin) > n)
+                    if (((DateTime)_ReturnAutoRestoreLastTime).AddMinutes(macthMin) > n)
                     {
                         return;
                     }
@@ -3301,7 +3301,7 @@ namespace KingshopAutoSyncService
             }
             // The timestamp is updated before the running check, so a call skipped because the
             // task is busy still restarts the interval.
-            _ReturnAutoRestorekLastTime = n;
+            _ReturnAutoRestoreLastTime = n;
             if (_isExecingReturnAutoRestore)
             {
                 CommonExtend.Log.SaveLog("退款自动还原", "放弃退款自动还原，原因：退款自动还原正在执行。");
@@ -3439,7 +3439,7 @@ namespace KingshopAutoSyncService
                     CommonExtend.Log.SaveLog("全量同步库存", "全量同步库存任务时间已过今天不运行，下次运行时间" + m.ToString() + "。");
                 }
                 bool isRunPending = false;
-                timer = CustomTimers.Add(key, null, (ksCustomer) =>
+                timer = CustomTimers.Add(key, null, (state) =>
                 {
                     string customerId = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "AutoFullUploadStockCustomer");
                     // A firing does nothing unless the clock matches the configured HH-mm or a
@@ -3512,7 +3512,7 @@ namespace KingshopAutoSyncService
             {
                 // A fixed 10-minute interval that has no on/off setting.
                 var timeInterval = 600000;
-                timer = CustomTimers.Add(key, null, (ksCustomer) =>
+                timer = CustomTimers.Add(key, null, (state) =>
                 {
                     CommonExtend.Log.SaveLog(key, "执行下载自助修改SKU通知记录开始");
                     var lsKs2CustomerEx = _bllKS2_Customer.GetKS2CustomerInfoForDownAgIntentRefund();
@@ -3522,7 +3522,7 @@ namespace KingshopAutoSyncService
                     }
 
                     ApiResult result = new ApiResult();
-                    DateTime minute = DateTime.Now;
+                    DateTime now = DateTime.Now;
                     DateTime bTime = "2021-11-25".ConvertToDateTime().Value;
                     foreach (KSCustomerEx ksCustomerEx in lsKs2CustomerEx)
                     {
@@ -3537,10 +3537,10 @@ namespace KingshopAutoSyncService
                             }
 
                             CommonExtend.Log.SaveLog("下载自助修改SKU通知", $"店铺[{ksCustomerEx.KSCustomer_ID}]下载开始……");
-                            result = _bllKS2_RetailOrder.DownModifySkuNotify(ksCustomerEx, shopBTime, minute);
+                            result = _bllKS2_RetailOrder.DownModifySkuNotify(ksCustomerEx, shopBTime, now);
                             if (result.Code > 0)
                             {
-                                _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.ModifySkuDownLoadTime, minute.ToString("yyyy-MM-dd HH:mm:ss"));
+                                _bllKS2_Options.SaveOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.ModifySkuDownLoadTime, now.ToString("yyyy-MM-dd HH:mm:ss"));
                             }
                         }
                         catch (Exception ex)
@@ -3590,7 +3590,7 @@ namespace KingshopAutoSyncService
                 {
                     timeInterval = 600000;
                 }
-                timer = CustomTimers.Add(key, null, (ksCustomer) =>
+                timer = CustomTimers.Add(key, null, (state) =>
                 {
                     CommonExtend.Log.SaveLog(key, "执行自动拆分关闭无条码货品订单开始");
                     string customers = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "AutoSplitNoBarCodeRetailOrderByStandard");
@@ -3600,9 +3600,9 @@ namespace KingshopAutoSyncService
                     }
                     else
                     {
-                        DateTime minute = DateTime.Now.Date;
+                        DateTime today = DateTime.Now.Date;
                         // Covers the 30 days before midnight today, up to now.
-                        DateTime bTime = minute.AddDays(-30);
+                        DateTime bTime = today.AddDays(-30);
                         DateTime eTime = DateTime.Now;
                         _bllKS2_RetailOrder.AutoSplitNoBarCodeRetailOrder(customers, bTime, eTime);
                     }
