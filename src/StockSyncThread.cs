@@ -597,11 +597,11 @@ namespace KingshopAutoSyncService
         /// <param name="isRunNow"></param>
         private void StockAndDownloadThreadCreate(bool isRunNow)
         {
-            string maxThreadQuantity = Utils.ReadFromPrivateProfile("KingshopAutoSync", "KingshopAutoSyncService", "OrderDownloadThreadQuantity");
+            string maxThreadQuantity = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "OrderDownloadThreadQuantity");
             // Separate threads are used only when EnableMultiThreaded is true and
             // OrderDownloadThreadQuantity is between 1 and 100. Otherwise stock sync and download
             // run in sequence on one thread.
-            int threadQuantity = Utils.ReadFromPrivateProfile("KingshopAutoSync", "KingshopAutoSyncService", "EnableMultiThreaded").ConvertToBool() ? maxThreadQuantity.ConvertToInt() : 0;
+            int threadQuantity = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "EnableMultiThreaded").ConvertToBool() ? maxThreadQuantity.ConvertToInt() : 0;
             if (threadQuantity > 0 && threadQuantity <= 100)
             {
                 if (!isRunNow)
@@ -653,7 +653,7 @@ namespace KingshopAutoSyncService
                 #region 判断是否需要更新京东新接口调用频率
                 try
                 {
-                    string url = Utils.ReadFromPrivateProfile("KingshopAutoSync", "URL", "JCloudServiceUrl");
+                    string url = Utils.ReadFromPrivateProfile(_iniName, "URL", "JCloudServiceUrl");
                     if (!string.IsNullOrWhiteSpace(url))
                     {
                         string lastData = _bllKS2_Options.GetOptionsData("LastDownJDNewStockInterfaceOptions");
@@ -761,8 +761,8 @@ namespace KingshopAutoSyncService
         {
             if (matchCustomers.Count > 0)
             {
-                string maxThreadQuantity = Utils.ReadFromPrivateProfile("KingshopAutoSync", "KingshopAutoSyncService", "OrderDownloadThreadQuantity");
-                bool isEnableMultiThreaded = Utils.ReadFromPrivateProfile("KingshopAutoSync", "KingshopAutoSyncService", "EnableMultiThreaded").ConvertToBool();
+                string maxThreadQuantity = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "OrderDownloadThreadQuantity");
+                bool isEnableMultiThreaded = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "EnableMultiThreaded").ConvertToBool();
                 int downloadThreadQuantity = isEnableMultiThreaded ? maxThreadQuantity.ConvertToInt() : 0;
                 // Only on the first multi-threaded stock dispatch does this wait until every
                 // order-download worker has finished. Later dispatches do not wait, nor does a
@@ -1153,7 +1153,7 @@ namespace KingshopAutoSyncService
             if (matchCustomers.Count > 0)
             {
                 string maxThreadQuantity = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "OrderDownloadThreadQuantity");
-                bool isEnableMultiThreaded = Utils.ReadFromPrivateProfile("KingshopAutoSync", "KingshopAutoSyncService", "EnableMultiThreaded").ConvertToBool();
+                bool isEnableMultiThreaded = Utils.ReadFromPrivateProfile(_iniName, "KingshopAutoSyncService", "EnableMultiThreaded").ConvertToBool();
                 int threadQuantity = isEnableMultiThreaded ? maxThreadQuantity.ConvertToInt() : 0;
                 if (threadQuantity <= 0 || threadQuantity > 100)
                 {
@@ -1513,7 +1513,7 @@ namespace KingshopAutoSyncService
             #region 判断是否需要更新京东加密
             try
             {
-                string url = Utils.ReadFromPrivateProfile("KingshopAutoSync", "URL", "JCloudServiceUrl");
+                string url = Utils.ReadFromPrivateProfile(_iniName, "URL", "JCloudServiceUrl");
                 if (!string.IsNullOrWhiteSpace(url))
                 {
                     string lastData = _bllKS2_Options.GetOptionsData("LastDownJDOptions");
